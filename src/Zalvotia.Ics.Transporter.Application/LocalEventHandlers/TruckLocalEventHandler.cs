@@ -6,7 +6,7 @@ using Volo.Abp.DependencyInjection;
 using Volo.Abp.Domain.Entities.Events;
 using Volo.Abp.EventBus;
 
-namespace Zalvotia.Ics.Transporter.LocaHandlers;
+namespace Zalvotia.Ics.Transporter.LocalEventHandlers;
 
 public class TruckLocalEventHandler : ILocalEventHandler<EntityChangedEventData<TransporterTruck>>, ITransientDependency
 {
