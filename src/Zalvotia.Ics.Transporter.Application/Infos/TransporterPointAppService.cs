@@ -4,9 +4,7 @@ using System.Threading.Tasks;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Application.Services;
 using Volo.Abp.Domain.Repositories;
-using Zalvotia.Ics.Transporter.Infos;
 using Zalvotia.Ics.Transporter.Infos.Dtos;
-using Zalvotia.Ics.Transporter;
 
 namespace Zalvotia.Ics.Transporter.Infos
 {

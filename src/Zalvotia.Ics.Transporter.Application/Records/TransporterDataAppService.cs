@@ -1,4 +1,3 @@
-using AutoMapper.Internal.Mappers;
 using Zalvotia.Ics.Transporter.Infos;
 using Zalvotia.Ics.Transporter.Records.Dtos;
 using Zalvotia.Ics.Transporter.Utils;
@@ -8,8 +7,6 @@ using Microsoft.Extensions.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection.Metadata;
-using System.Runtime.Intrinsics.X86;
 using System.Threading.Tasks;
 using Volo.Abp.Application.Dtos;
 using Volo.Abp.Caching;
@@ -72,7 +69,7 @@ namespace Zalvotia.Ics.Transporter.Records
         /// <returns></returns>
         protected async virtual Task<TransporterTask?> GetTaskAsync(DateTime recordTime)
         {
-            IQueryable<TransporterTask> queryable = (await TaskRepository.GetQueryableAsync()).Where(@_ => @_.StartTime <= recordTime && @_.EndTime > recordTime);
+            IQueryable<TransporterTask> queryable = (await TaskRepository.GetQueryableAsync()).Where(_ => _.StartTime <= recordTime && _.EndTime > recordTime);
             return await TruckRepository.AsyncExecuter.FirstOrDefaultAsync(queryable);
         }
 

@@ -1,8 +1,6 @@
 using System;
 using System.Linq;
-using System.Linq.Expressions;
 using System.Threading.Tasks;
-using Zalvotia.Ics.Transporter.Records;
 using Zalvotia.Ics.Transporter.Records.Dtos;
 using Zalvotia.Ics.Transporter.Permissions;
 using Volo.Abp.Application.Dtos;
